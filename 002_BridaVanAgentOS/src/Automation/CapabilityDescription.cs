@@ -55,3 +55,8 @@ public interface ICapabilityDescription
     // ── Commands (name → description, no executable delegate) ────────────────
     IReadOnlyDictionary<string, ICommandDescription> Commands { get; }
 }
+
+/// <summary>A value a capability is configured with.</summary>
+public interface ICapabilityParameterDescription : IValueDescription
+{
+}

@@ -54,3 +54,13 @@ public interface ICommandDescription
     IReadOnlyDictionary<string, ICommandParameterDescription> ParameterDescriptions { get; }
     IReadOnlyDictionary<string, ICommandResultDescription> ResultDescriptions { get; }
 }
+
+/// <summary>An input value of a command.</summary>
+public interface ICommandParameterDescription : IValueDescription
+{
+}
+
+/// <summary>A value a command returns.</summary>
+public interface ICommandResultDescription : IValueDescription
+{
+}

@@ -225,17 +225,17 @@ public static class PredefinedCommandSetBuilder
         FundamentalValueType valueType = param.TypeDescription?.ValueType ?? FundamentalValueType.String;
         switch (valueType)
         {
-            case FundamentalValueType.Int64:
+            case FundamentalValueType.Integer:
                 RequireJsonKind(element, JsonValueKind.Number, valueType, param.Name, commandName);
                 // Throws if the number is fractional or outside the Int64 range, for example 1.5.
                 return element.GetInt64();
-            case FundamentalValueType.Float64:
+            case FundamentalValueType.Float:
                 RequireJsonKind(element, JsonValueKind.Number, valueType, param.Name, commandName);
                 return element.GetDouble();
             case FundamentalValueType.String:
                 RequireJsonKind(element, JsonValueKind.String, valueType, param.Name, commandName);
                 return element.GetString();
-            case FundamentalValueType.GUID:
+            case FundamentalValueType.Guid:
                 RequireJsonKind(element, JsonValueKind.String, valueType, param.Name, commandName);
                 string? guidText = element.GetString();
                 // Throws a FormatException on malformed text rather than the

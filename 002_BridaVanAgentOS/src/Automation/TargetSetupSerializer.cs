@@ -109,7 +109,7 @@ public static class TargetSetupSerializer
             // the new target.
             var newTarget = new TargetDescription(
                 entry.FullQualifiedDomainName,
-                Id: 0,
+                id: 0,
                 entry.Guid,
                 entry.Class,
                 entry.OperatingSystem,
@@ -152,9 +152,9 @@ public static class TargetSetupSerializer
             // left empty for the agentOS to fill in.
             var newCapability = new CapabilityDescription(
                 capEntry.Label,
-                Id: 0,
+                id: 0,
                 capEntry.Guid,
-                HelpText: string.Empty,
+                helpText: string.Empty,
                 CapabilityClass.Undefined,
                 new Dictionary<string, ICommandDescription>());
 
