@@ -31,7 +31,7 @@ public sealed class FileMessageLog : IMessageLogHandler, IDisposable
 
     public void Log(MessageLogEntry entry)
     {
-        string arrow = entry.MessageType == MessageType.Outgoing ? "->" : "<-";
+        string arrow = entry.MessageType == MessageType.Request ? "->" : "<-";
         WriteLine("Messages", $"{arrow} {entry.Id} {entry.MessageType} ({entry.Status}) {entry.Content}");
     }
 

@@ -75,7 +75,7 @@ public static class ResultFormatter
         {
             // Binary data can also arrive as a boxed object array; each element is converted to a
             // byte before encoding to Base64.
-            if (typeDescription?.ValueType == FundamentalValueType.Binary)
+            if (typeDescription?.ValueType == FundamentalValueType.Bytes)
                 return JsonValue.Create(Convert.ToBase64String(arr.Select(Convert.ToByte).ToArray()));
             if (typeDescription?.ValueType == FundamentalValueType.Object && typeDescription.VariableDescriptions is { Count: > 0 })
                 return ToJsonObject(arr, typeDescription.VariableDescriptions);

@@ -10,7 +10,7 @@ public partial class Targets : ComponentBase, IDisposable
 {
     private string m_newFqdn = string.Empty;
     private string m_newGuid = System.Guid.NewGuid().ToString();
-    private TargetClass m_newClass = TargetClass.App;
+    private TargetClass m_newClass = TargetClass.Desktop;
     private TargetOperatingSystem m_newOperatingSystem = TargetOperatingSystem.Android;
     private ConfirmDialog? m_confirmDialog;
 

@@ -31,7 +31,7 @@ public partial class CommandParameterInputs : ComponentBase
         m_paramValues = Command?.ParameterDescriptions.ToDictionary(kv => kv.Key, _ => string.Empty) ?? [];
         m_paramAttributes = Command?.ParameterDescriptions.ToDictionary(
             kv => kv.Key,
-            _ => CommandParameterAttribute.UNATTRIBUTED) ?? [];
+            _ => CommandParameterAttribute.Default) ?? [];
 
         // Apply external initial values if provided
         if (Command != null && InitialValues != null)
@@ -78,8 +78,8 @@ public partial class CommandParameterInputs : ComponentBase
             // When attributes are disabled every value goes out unattributed, even if attributes
             // were set earlier.
             var attribute = AllowAttributes
-                ? m_paramAttributes.GetValueOrDefault(paramDesc.Name, CommandParameterAttribute.UNATTRIBUTED)
-                : CommandParameterAttribute.UNATTRIBUTED;
+                ? m_paramAttributes.GetValueOrDefault(paramDesc.Name, CommandParameterAttribute.Default)
+                : CommandParameterAttribute.Default;
             // Each raw string is converted against its description's type; an empty input is still
             // passed to the converter.
             result[paramDesc] = new CommandParameterValue(ParameterConverter.Convert(raw, paramDesc), attribute);
@@ -92,7 +92,7 @@ public partial class CommandParameterInputs : ComponentBase
     public IReadOnlyDictionary<string, CommandParameterAttribute> RawParameterAttributes => m_paramAttributes;
 
     private static string AttributeLabel(CommandParameterAttribute attribute) =>
-        attribute == CommandParameterAttribute.UNATTRIBUTED ? "- unattributed -" : attribute.ToString();
+        attribute == CommandParameterAttribute.Default ? "- unattributed -" : attribute.ToString();
 
     private async Task OnInputAsync(string paramName, string value)
     {
