@@ -73,7 +73,7 @@ public sealed class SessionState : IAsyncDisposable
         }
 
         m_messageLog.LogException("Disconnected", record.Exception);
-        m_toasts.Show($"{record.Message} {record.Detail}", NoticeKind.Error);
+        m_toasts.Show(record.Message, NoticeKind.Error);
         RaiseChanged();
         _ = session.DisposeAsync().AsTask();
     }
@@ -244,12 +244,21 @@ public sealed class SessionState : IAsyncDisposable
 
     public Task<TargetSetupLibrary> LoadTargetSetupLibraryAsync() => TargetSetupLibrary.LoadAsync(TargetSetupsDirectory);
 
+    public Task<CommandSetLibrary> LoadCommandSetLibraryAsync() => CommandSetLibrary.LoadAsync(CommandSetsDirectory);
+
+    /// <summary>Re-reads the CommandSets folder, after a set was saved or deleted.</summary>
+    public async Task RefreshPresetsAsync()
+    {
+        await ReloadPresetsAsync();
+        RaiseChanged();
+    }
+
     /// <summary>The CommandSets folder's sets whose commands the active target has.</summary>
     public IReadOnlyList<PredefinedCommandSetDefinition> AvailablePresets { get; private set; } = [];
 
     private async Task ReloadPresetsAsync()
     {
-        CommandSetLibrary library = await CommandSetLibrary.LoadAsync(CommandSetsDirectory);
+        CommandSetLibrary library = await LoadCommandSetLibraryAsync();
         AvailablePresets = PredefinedCommandSetBuilder.FilterForTarget(library.CommandSets, ActiveTargetCapabilities);
     }
 
