@@ -18,7 +18,7 @@ public class TargetsAndCapabilitiesTests : ExplorerContext
         IRenderedComponent<Targets> page = Render<Targets>();
         Assert.True(page.Find(".add-target-form .btn-primary").HasAttribute("disabled"));
 
-        page.Find("input[placeholder='com.example.MyApp']").Input("box.example");
+        await Fire(() => page.Find("input[placeholder='com.example.MyApp']").InputAsync(new ChangeEventArgs { Value = "box.example" }));
         await Fire(() => page.Find(".add-target-form").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" }));
         page.WaitForAssertion(() => Assert.Contains("Added 'box.example'.", Notices(NoticeKind.Success)));
         Assert.Equal(2, page.FindAll(".list-row").Count);
@@ -50,7 +50,7 @@ public class TargetsAndCapabilitiesTests : ExplorerContext
         await Row(page, "box").QuerySelectorAll("button")[1].ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("Exported 'box' to the target setup library.", Notices(NoticeKind.Success)));
         await Renderer.Dispatcher.InvokeAsync(() => State.RemoveTargetAsync(box));
-        page.Find(".import-bar select").Change("box");
+        await Fire(() => page.Find(".import-bar select").ChangeAsync(new ChangeEventArgs { Value = "box" }));
         await Fire(() => page.Find(".import-bar .btn-primary").ClickAsync(new()));
 
         page.WaitForAssertion(() => Assert.Contains("Imported 'box'.", Notices(NoticeKind.Success)));
@@ -69,7 +69,7 @@ public class TargetsAndCapabilitiesTests : ExplorerContext
         await (await State.LoadTargetSetupLibraryAsync()).SaveAsync("bad", file);
         IRenderedComponent<Targets> page = Render<Targets>();
 
-        page.Find(".import-bar select").Change("bad");
+        await Fire(() => page.Find(".import-bar select").ChangeAsync(new ChangeEventArgs { Value = "bad" }));
         await Fire(() => page.Find(".import-bar .btn-primary").ClickAsync(new()));
 
         page.WaitForAssertion(() => Assert.Contains("Imported 'bad' with some failures.", Notices(NoticeKind.Error)));

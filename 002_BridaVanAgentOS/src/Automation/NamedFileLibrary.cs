@@ -13,13 +13,13 @@ internal static class NamedFileLibrary
     {
         if (string.IsNullOrWhiteSpace(name))
         {
-            throw new ArgumentException($"{kind} name must not be empty.", nameof(name));
+            throw new ArgumentException($"{kind} name must not be empty.");
         }
 
         if (name is "." or ".." || name != Path.GetFileName(name) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
             || name.Contains('\\'))
         {
-            throw new ArgumentException($"{kind} name '{name}' is not a plain file name.", nameof(name));
+            throw new ArgumentException($"{kind} name '{name}' is not a plain file name.");
         }
 
         return Path.Combine(directory, name + ".json");
