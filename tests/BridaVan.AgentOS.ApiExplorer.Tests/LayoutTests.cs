@@ -1,6 +1,7 @@
 using BridaVan.AgentOS.Automation;
 using BridaVan.AgentOS.Blazor;
 using BridaVan.AgentOS.Blazor.Components.Layout;
+using BridaVan.AgentOS.Tests;
 using Microsoft.AspNetCore.Components;
 
 namespace BridaVan.AgentOS.ApiExplorer.Tests;
@@ -70,7 +71,7 @@ public class LayoutTests : ExplorerContext
     {
         IRenderedComponent<MainLayout> layout = RenderLayout();
         await ConnectAsync();
-        await Renderer.Dispatcher.InvokeAsync(() => State.AddTargetAsync(new NewTarget("second")));
+        await Renderer.Dispatcher.InvokeAsync(() => State.AddTargetAsync(new NewTarget("second", Guid.NewGuid().ToString())));
         State.InvokeSelectedCapabilityLabel = "Screen";
         ITargetDescription second = State.Targets.Single(t => t.FullQualifiedDomainName == "second");
 
@@ -89,23 +90,4 @@ public class LayoutTests : ExplorerContext
         await layout.Find(".theme-toggle").ClickAsync(new());
         Assert.Equal("Dark", layout.Find(".theme-toggle span").TextContent);
     }
-}
-
-/// <summary>A target to add, as the Targets page's form gives one.</summary>
-internal sealed class NewTarget(string name) : ITargetDescription
-{
-    public string FullQualifiedDomainName => name;
-    public string Label => name;
-    public ulong Id => 0;
-    public string Guid { get; } = System.Guid.NewGuid().ToString();
-    public TargetClass Class => TargetClass.Desktop;
-    public TargetOperatingSystem OperatingSystem => TargetOperatingSystem.Linux;
-    public bool IsRemoteControllable => false;
-    public bool IsCompanionControllable => false;
-    public bool IsLocalControllable => false;
-    public bool IsBackgroundControllable => false;
-    public bool IsSingleton => false;
-    public IReadOnlyList<ICapabilityDescription> Capabilities => [];
-    public IReadOnlyDictionary<CapabilitySlot, IReadOnlyList<ICapabilitySlotDescription>> CapabilityDescriptionsBySlot =>
-        new Dictionary<CapabilitySlot, IReadOnlyList<ICapabilitySlotDescription>>();
 }

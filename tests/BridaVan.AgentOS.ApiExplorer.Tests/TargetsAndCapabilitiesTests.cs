@@ -1,6 +1,7 @@
 using BridaVan.AgentOS.Automation;
 using BridaVan.AgentOS.Blazor;
 using BridaVan.AgentOS.Blazor.Components.Pages;
+using BridaVan.AgentOS.Tests;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 
@@ -36,7 +37,7 @@ public class TargetsAndCapabilitiesTests : ExplorerContext
     public async Task A_target_exported_with_its_configure_values_is_imported_again_and_configured()
     {
         await ConnectAsync();
-        await Renderer.Dispatcher.InvokeAsync(() => State.AddTargetAsync(new NewTarget("box")));
+        await Renderer.Dispatcher.InvokeAsync(() => State.AddTargetAsync(new NewTarget("box", Guid.NewGuid().ToString())));
         ITargetDescription box = State.Targets.Single(t => t.FullQualifiedDomainName == "box");
         await Renderer.Dispatcher.InvokeAsync(async () =>
         {
@@ -82,7 +83,7 @@ public class TargetsAndCapabilitiesTests : ExplorerContext
         await ConnectAsync();
         IRenderedComponent<Targets> page = Render<Targets>();
         Assert.Empty(page.FindAll(".capability-warning"));
-        await Renderer.Dispatcher.InvokeAsync(() => State.AddTargetAsync(new NewTarget("bare")));
+        await Renderer.Dispatcher.InvokeAsync(() => State.AddTargetAsync(new NewTarget("bare", Guid.NewGuid().ToString())));
         await Renderer.Dispatcher.InvokeAsync(() => State.SetActiveTargetAsync(State.Targets[1]));
         page.WaitForAssertion(() => Assert.NotNull(page.Find(".capability-warning-hard")));
     }

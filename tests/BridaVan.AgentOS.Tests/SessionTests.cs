@@ -76,10 +76,10 @@ public class SessionTests
     {
         await using Connected c = await Connected.StartAsync();
         string guid = Guid.NewGuid().ToString();
-        ITargetDescription added = await c.Session.TryAddTargetAsync(new TargetSetupTests.NewTarget("box.example", guid));
+        ITargetDescription added = await c.Session.TryAddTargetAsync(new NewTarget("box.example", guid));
         Assert.Equal("box.example", added.FullQualifiedDomainName);
         Assert.Empty(added.Capabilities);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => c.Session.TryAddTargetAsync(new TargetSetupTests.NewTarget("again", guid)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => c.Session.TryAddTargetAsync(new NewTarget("again", guid)));
 
         ITarget target = c.Session.GetTarget(added);
         IReadOnlyList<ICapabilityDescription> available = await target.GetAvailableCapabilityDescriptions();

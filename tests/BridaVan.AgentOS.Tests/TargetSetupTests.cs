@@ -4,24 +4,6 @@ namespace BridaVan.AgentOS.Tests;
 
 public class TargetSetupTests
 {
-    internal sealed class NewTarget(string name, string guid, TargetClass targetClass = TargetClass.Desktop) : ITargetDescription
-    {
-        public string FullQualifiedDomainName => name;
-        public string Label => name;
-        public ulong Id => 0;
-        public string Guid => guid;
-        public TargetClass Class => targetClass;
-        public TargetOperatingSystem OperatingSystem => TargetOperatingSystem.Linux;
-        public bool IsRemoteControllable => false;
-        public bool IsCompanionControllable => false;
-        public bool IsLocalControllable => false;
-        public bool IsBackgroundControllable => false;
-        public bool IsSingleton => false;
-        public IReadOnlyList<ICapabilityDescription> Capabilities => [];
-        public IReadOnlyDictionary<CapabilitySlot, IReadOnlyList<ICapabilitySlotDescription>> CapabilityDescriptionsBySlot =>
-            new Dictionary<CapabilitySlot, IReadOnlyList<ICapabilitySlotDescription>>();
-    }
-
     private static async Task<TargetSetupFile> ExportLocalhostAsync(Connected c, Dictionary<string, IReadOnlyDictionary<string, string>> configure)
     {
         ITargetDescription localhost = (await c.Session.GetAllTargetDescriptions()).Single();
