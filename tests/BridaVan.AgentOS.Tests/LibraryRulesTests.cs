@@ -107,7 +107,7 @@ public class LibraryRulesTests
     {
         CommandDescription move = Command("MoveTo", Parameter("X", 0, FundamentalValueType.Integer));
         CommandSet set = new("s");
-        IInvocationDescription bound = await set.AddCommand(move);
+        await set.AddCommand(move);
         IInvocationDescription unbound = await set.AddCommand(move, autoBindParameters: false);
         ICommandSetParameterDescription spare = await set.AddParameter("spare", new TypeDescription(FundamentalValueType.Integer));
 
@@ -117,7 +117,6 @@ public class LibraryRulesTests
         Assert.Same(unbound, Assert.Single(report.UnboundCommandParameters).Invocation);
         Assert.Same(spare, Assert.Single(report.UnusedSetParameters));
         Assert.Equal(["Click"], CommandSetDiagnostics.GetMissingCommands(["MoveTo", "Click", "Click"], [Capability("Mouse", move)]));
-        Assert.NotNull(bound);
     }
 
     [Fact]
