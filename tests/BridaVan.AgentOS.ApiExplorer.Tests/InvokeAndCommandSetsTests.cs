@@ -54,6 +54,7 @@ public class InvokeAndCommandSetsTests : ExplorerContext
         await Fire(() => page.Find(".send-bar .btn-primary").ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Equal("OK", Result(page)));
         Assert.Equal("copied", Server.Machine.Execute("GetClipboardText", []).Results[0]);
+        Assert.Equal($"X: 1{Environment.NewLine}Y: 2", ResultFormatter.Format(new System.Numerics.Vector2(1, 2)));
     }
 
     [Fact]

@@ -190,23 +190,22 @@ public sealed class NativeConnector : ICapabilityCommandExecutor, IAsyncDisposab
             string Name,
             BridgePropertyBuilder Builder,
             NativeTypes.BridgeProperty[] Parameters)> built = [];
-        // Builders are created per command and all kept in the list. If Build throws partway, the
-        // builders already in the list are not disposed, because the try block starts after this
-        // loop.
-        foreach (CommandEntry command in commands)
-        {
-            (object? Value, NativeTypes.BridgePropertyAttribute Attribute)[] parameterElements =
-                [.. command.Parameters.Select(p => ((object?)p.Value, ToNativeAttribute(p.Attribute)))];
-            BridgePropertyBuilder propertyBuilder = new();
-            built.Add(
-                (
-                command.Name,
-                propertyBuilder,
-                propertyBuilder.Build(parameterElements)));
-        }
-
+        // Builders are created per command and all kept in the list. Each is listed before its
+        // Build runs, so if Build throws partway, the finally block disposes it and those before it.
         try
         {
+            foreach (CommandEntry command in commands)
+            {
+                (object? Value, NativeTypes.BridgePropertyAttribute Attribute)[] parameterElements =
+                    [.. command.Parameters.Select(p => ((object?)p.Value, ToNativeAttribute(p.Attribute)))];
+                BridgePropertyBuilder propertyBuilder = new();
+                built.Add((command.Name, propertyBuilder, []));
+                built[^1] = (
+                    command.Name,
+                    propertyBuilder,
+                    propertyBuilder.Build(parameterElements));
+            }
+
             List<(string Name, NativeTypes.BridgeProperty[] Parameters)> commandEntries =
                 [.. built.Select(b => (b.Name, b.Parameters))];
             return await SendMessageAsync(messageSetName, commandEntries, ct).ConfigureAwait(false);

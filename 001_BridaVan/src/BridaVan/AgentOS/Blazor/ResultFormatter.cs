@@ -221,6 +221,13 @@ public static class ResultFormatter
         // the type name.
         if (t.IsValueType && fields.Length == 0)
             return $"({t.Name} — no fields)";
+        if (t.IsValueType)
+        {
+            StringBuilder sb = new();
+            foreach (FieldInfo f in fields)
+                sb.AppendLine($"{f.Name}: {FormatValue(f.GetValue(value), null, indent)}");
+            return sb.ToString().TrimEnd();
+        }
         return value.ToString() ?? "(null)";
     }
 
