@@ -405,9 +405,9 @@ public sealed class NativeConnector : ICapabilityCommandExecutor, IAsyncDisposab
                     return;
                 }
 
-                NativeTypes.BridgeValue property = default;
-                NativeApi.MessageGetResult(msg, ref property);
-                object? failure = SnapshotValue(property);
+                NativeTypes.BridgeValue error = default;
+                NativeApi.MessageGetResult(msg, ref error);
+                object? failure = SnapshotValue(error);
                 Logging.WriteResponse(id, NativeTypes.MessageState.Error, failure);
 
                 // An empty string is treated like null, so the message has no trailing colon.

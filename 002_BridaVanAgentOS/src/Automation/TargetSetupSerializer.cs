@@ -52,7 +52,7 @@ public static class TargetSetupSerializer
             return new CapabilitySetupEntry(cap.Guid, cap.Label, configureValues);
         }).ToList();
 
-        var target2 = new TargetSetupEntry(
+        var targetEntry = new TargetSetupEntry(
             targetDescription.FullQualifiedDomainName,
             targetDescription.Label,
             targetDescription.Guid,
@@ -61,7 +61,7 @@ public static class TargetSetupSerializer
             capabilityEntries);
 
         // The leading 1 is the file format number written into every export.
-        return new TargetSetupFile(1, target2);
+        return new TargetSetupFile(1, targetEntry);
     }
 
     /// <summary>

@@ -52,10 +52,8 @@ public static class ResultImageRendering
             return false;
         }
 
-        // The buffer holds BMP data despite the variable name, so consumers must treat the Base64
-        // text as a bitmap.
-        byte[] png = BmpEncoder.EncodeBgra(width, height, bytes);
-        base64 = Convert.ToBase64String(png);
+        byte[] bmp = BmpEncoder.EncodeBgra(width, height, bytes);
+        base64 = Convert.ToBase64String(bmp);
         return true;
     }
 }
