@@ -81,9 +81,9 @@ public static class CommandSetDiagnostics
     /// From a list of command names, returns those not offered by any of
     /// <paramref name="installedCapabilities"/>, each name once.
     /// </summary>
-    public static System.Collections.Generic.IReadOnlyList<string> GetMissingCommands(
-        System.Collections.Generic.IEnumerable<string> commandNames,
-        System.Collections.Generic.IEnumerable<ICapabilityDescription> installedCapabilities)
+    public static IReadOnlyList<string> GetMissingCommands(
+        IEnumerable<string> commandNames,
+        IEnumerable<ICapabilityDescription> installedCapabilities)
     {
         // A name counts as available when any installed capability's lookup has it as a key;
         // Distinct keeps each missing name once, in first-seen order.

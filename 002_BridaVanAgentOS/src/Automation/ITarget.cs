@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Collections.Immutable;
 
 namespace BridaVan.AgentOS.Automation
 {

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using BridaVan.AgentOS.Interop.Marshalling;
 
 namespace BridaVan.AgentOS.Automation;
 

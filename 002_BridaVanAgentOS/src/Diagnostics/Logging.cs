@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using BridaVan.AgentOS.Interop.NativeTypes;
 
 namespace BridaVan.AgentOS.Diagnostics;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using BridaVan.AgentOS.Api;
 using BridaVan.AgentOS.Diagnostics;
 

@@ -3,7 +3,6 @@ using System.Reflection;
 using BridaVan.AgentOS.Blazor.Services;
 
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.JSInterop;
 
 namespace BridaVan.AgentOS.Blazor.Components.Layout;
@@ -70,16 +69,14 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         // and a second render shows it.
         if (firstRender)
         {
-            var theme = await JS.InvokeAsync<string>("themeInterop.getCurrent");
-            m_theme = theme;
+            m_theme = await JS.InvokeAsync<string>("themeInterop.getCurrent");
             StateHasChanged();
         }
     }
 
     private async Task ToggleThemeAsync()
     {
-        var newTheme = await JS.InvokeAsync<string>("themeInterop.toggle");
-        m_theme = newTheme;
+        m_theme = await JS.InvokeAsync<string>("themeInterop.toggle");
     }
 
     private static string ResolveApiVersion()

@@ -231,7 +231,7 @@ public class Capabilities : ComponentBase, IDisposable
             builder.OpenComponent<CommandParameterInputs>(78);
             builder.AddComponentParameter(79, "Command", m_configuringCommand);
             builder.AddComponentParameter(80, "AutomationTargetId",
-                (long?)(long)State.SelectedCapabilityTargetDescription!.Id);
+                (long)State.SelectedCapabilityTargetDescription!.Id);
             builder.AddComponentParameter(81, "AllowAttributes", false);
             // The reference is captured after render, so m_configureInputs is null until the form
             // has rendered once. ApplyConfigureAsync returns without action in that case.
