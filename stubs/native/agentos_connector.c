@@ -1,7 +1,7 @@
 /*
  * Stand-in for the native AgentOS connector library (libAgentOSConnector.so).
  * The real library is outside code that cannot be had here; this small replacement is written from
- * the P/Invoke declarations in 002_BridaVanAgentOS/src/Interop/NativeApi.cs and their callers. It
+ * the P/Invoke declarations in BridaVan.AgentOS/src/Interop/NativeApi.cs and their callers. It
  * connects over TCP to an AgentOS application (here: stubs/AgentOSStandIn) and exchanges
  * length-prefixed messages in the wire format described in stubs/README.md.
  */
