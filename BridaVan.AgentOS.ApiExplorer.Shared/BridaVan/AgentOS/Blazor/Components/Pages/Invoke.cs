@@ -544,15 +544,15 @@ public class Invoke : ComponentBase, IDisposable
     /// </summary>
     private void ApplyResult( InvocationResult result, string label )
     {
-        if( ResultImageRendering.TryRender( result, out var imageBase64, out var text ) )
+        if( ResultImageRendering.TryRender( result, out var imageBase64, out var errorText ) )
         {
             // TryRender returning true is taken to mean the image string is set, hence the
             // null-forgiving operator.
             SetResultImage( imageBase64! );
         }
-        else if( text != null )
+        else if( errorText != null )
         {
-            SetResultText( text );
+            SetResultText( errorText );
         }
         else
         {
